@@ -1,0 +1,18 @@
+using Android.App;
+using Android.Runtime;
+
+namespace SelsaFen;
+
+/// <summary>
+/// Android-приложение: создаёт MAUI-приложение
+/// </summary>
+[Application]
+public class MainApplication : MauiApplication
+{
+	public MainApplication(IntPtr handle, JniHandleOwnership ownership)
+		: base(handle, ownership)
+	{
+	}
+
+	protected override MauiApp CreateMauiApp() => MauiProgram.CreateMauiApp();
+}
