@@ -167,8 +167,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 
     private async Task SaveSensorNamesAsync()
     {
-        await ConfigurationStorage.SaveSensorNamesAsync(
-            Sensors.ToDictionary(static s => s.Id, static s => s.DisplayName));
+        await ConfigurationStorage.SaveSensorNamesAsync(_sensorNames);
     }
 
     private void OnSensorDataReceived(SensorStatus newData)
