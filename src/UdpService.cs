@@ -44,7 +44,7 @@ public class UdpService
     {
         try
         {
-            _clientSensors = new UdpClient(4300);
+            _clientSensors = new UdpClient(Settings.PortSensors);
             
             while (!ct.IsCancellationRequested)
             {
@@ -52,7 +52,7 @@ public class UdpService
                 if (ct.IsCancellationRequested) break;
                 
                 var json = Encoding.UTF8.GetString(result.Buffer);
-                LogMessage(4300, result.RemoteEndPoint.ToString(), json, result.Buffer);
+                LogMessage(Settings.PortSensors, result.RemoteEndPoint.ToString(), json, result.Buffer);
                 
                 ProcessSensorData(json);
             }
@@ -68,7 +68,7 @@ public class UdpService
     {
         try
         {
-            _clientConfig = new UdpClient(4301);
+            _clientConfig = new UdpClient(Settings.PortConfig);
             
             while (!ct.IsCancellationRequested)
             {
@@ -76,7 +76,7 @@ public class UdpService
                 if (ct.IsCancellationRequested) break;
                 
                 var json = Encoding.UTF8.GetString(result.Buffer);
-                LogMessage(4301, result.RemoteEndPoint.ToString(), json, result.Buffer);
+                LogMessage(Settings.PortConfig, result.RemoteEndPoint.ToString(), json, result.Buffer);
             }
         }
         catch (OperationCanceledException) { }
@@ -140,7 +140,7 @@ public class UdpService
             ["setup"] = "blink",
             ["data"] = 20
         };
-        await SendBroadcastAsync(4301, msg);
+        await SendBroadcastAsync(Settings.PortConfig, msg);
     }
 
     /// <summary>
@@ -156,7 +156,7 @@ public class UdpService
             ["SSID"] = ssid,
             ["password"] = password
         };
-        await SendBroadcastAsync(4301, msg);
+        await SendBroadcastAsync(Settings.PortConfig, msg);
     }
 
     /// <summary>
@@ -172,7 +172,7 @@ public class UdpService
             ["SSID"] = ssid,
             ["password"] = password
         };
-        return SendBroadcastAsync(4301, msg);
+        return SendBroadcastAsync(Settings.PortConfig, msg);
     }
 
     /// <summary>
@@ -204,7 +204,7 @@ public class UdpService
             power
         };
         // Фиктивный датчик: патчим запятую только для этого сообщения
-        await SendBroadcastAsync(4300, msg, fixDecimalSeparator: true);
+        await SendBroadcastAsync(Settings.PortSensors, msg, fixDecimalSeparator: true);
     }
 
     private async Task SendBroadcastAsync(int port, object message, bool fixDecimalSeparator = false)
