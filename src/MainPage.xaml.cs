@@ -118,7 +118,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
     protected override void OnSizeAllocated(double width, double height)
     {
         base.OnSizeAllocated(width, height);
-        var isWide = width >= 800;
+        var isWide = width >= Settings.WideLayoutThreshold;
         if (_isWideLayout != isWide)
         {
             _isWideLayout = isWide;
@@ -200,7 +200,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
                 if (newData.IsBlinking && !existing.IsBlinking)
                 {
                     existing.IsBlinking = true;
-                    _ = Task.Delay(20000).ContinueWith(_ =>
+                    _ = Task.Delay(Settings.BlinkHighlightTime).ContinueWith(_ =>
                         MainThread.BeginInvokeOnMainThread(() => existing.IsBlinking = false));
                 }
                 UpdateTotals();
@@ -215,7 +215,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
                 Sensors.Add(newData);
                 if (newData.IsBlinking)
                 {
-                    _ = Task.Delay(20000).ContinueWith(_ =>
+                    _ = Task.Delay(Settings.BlinkHighlightTime).ContinueWith(_ =>
                         MainThread.BeginInvokeOnMainThread(() => newData.IsBlinking = false));
                 }
                 UpdateTotals();
@@ -288,7 +288,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
             if (sensor != null)
             {
                 sensor.IsBlinking = true;
-                _ = Task.Delay(20000).ContinueWith(_ =>
+                _ = Task.Delay(Settings.BlinkHighlightTime).ContinueWith(_ =>
                     MainThread.BeginInvokeOnMainThread(() => sensor.IsBlinking = false));
             }
         }
@@ -342,7 +342,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
                 foreach (var sensor in Sensors)
                 {
                     // Режим простоя, если данные не приходили >= 10 секунд
-                    var isIdle = (now - sensor.LastSeenTime).TotalMilliseconds >= 10_000;
+                    var isIdle = (now - sensor.LastSeenTime).TotalMilliseconds >= Settings.IdleRemoveDelay;
                     sensor.IsIdle = isIdle;
                 }
             });

@@ -138,7 +138,7 @@ public class UdpService
             ["type"] = "setup",
             ["to"] = mac,
             ["setup"] = "blink",
-            ["data"] = 20
+            ["data"] = Settings.BlinkTime
         };
         await SendBroadcastAsync(Settings.PortConfig, msg);
     }
