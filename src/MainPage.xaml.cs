@@ -265,9 +265,8 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 
     private async void SendFakeSensor_Clicked(object sender, EventArgs e)
     {
-        var random = new Random();
-        double current = random.NextDouble() * 5.0;
-        double voltage = 220.0 + random.NextDouble() * 10.0;
+        double current = _random.NextDouble() * 5.0;
+        double voltage = 220.0 + _random.NextDouble() * 10.0;
         double power = current * voltage;
 
         await _udpService.SendFakeSensorAsync(current, voltage, power);

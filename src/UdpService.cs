@@ -91,8 +91,7 @@ public class UdpService
         try
         {
             var doc = JsonDocument.Parse(json);
-            var typeEl = doc.RootElement.GetProperty("type");
-            var type = typeEl.GetString();
+            var type = doc.RootElement.GetProperty("type").GetString();
             
             if (type != "sensor_data") return;
             
